@@ -8,6 +8,8 @@ using MelonLoader;
 using UnityEngine;
 using UnityEngine.SceneManagement;
 
+[assembly: MelonInfo(typeof(NoKillFloor.Mod), "NoKillFloor", "1.0.0", null)]
+
 namespace NoKillFloor
 {
     public class Mod : MelonMod
@@ -119,6 +121,24 @@ namespace NoKillFloor
                 else LoggerInstance.Warning("KillTrigger handler not found");
             }
             catch (Exception e) { LoggerInstance.Error("KillTrigger patch failed: " + e); }
+
+            // Hurt zones, player damage, player health and the direct kill.
+            try
+            {
+                foreach (var (type, name, prefix) in new[]
+                {
+                    (typeof(HurtTrigger), "TriggerOnOnPlayerEntered", "HurtPrefix"),
+                    (typeof(DamageComponent), "TakeDamage", "DamagePrefix"),
+                    (typeof(HealthComponent_Base), "DealDamage", "HealthPrefix"),
+                    (typeof(HealthComponent_Base), "SetHealth", "HealthPrefix"),
+                    (typeof(HealthComponent_Base), "NetSetHealthServer", "HealthPrefix"),
+                    (typeof(HealthComponent_Base), "DoHealthModificationOnOthers", "HealthPrefix"),
+                    (typeof(PlayerController), "KillLocalPlayer", "KillPrefix")
+                })
+                    HarmonyInstance.Patch(AccessTools.Method(type, name), prefix: new HarmonyMethod(typeof(Mod), prefix));
+                LoggerInstance.Msg("Patched hurt, damage, health and kill methods");
+            }
+            catch (Exception e) { LoggerInstance.Error("damage patch failed: " + e); }
         }
 
         public override void OnSceneWasLoaded(int buildIndex, string sceneName)
