@@ -78,8 +78,8 @@ namespace NoKillFloor
             {
                 var bounds = typeof(PlayerController).Assembly.GetType(
                     "Il2CppKeepsake.PlayerTurnBackBounds.PlayerTurnBackBoundsController");
-                var pre2 = new HarmonyMethod(typeof(Mod).GetMethod("TurnBackPrefix", BindingFlags.NonPublic | BindingFlags.Static));
-                int n2 = 0;
+                var pre = new HarmonyMethod(typeof(Mod).GetMethod("TurnBackPrefix", BindingFlags.NonPublic | BindingFlags.Static));
+                int n = 0;
                 foreach (var name in new[] { "TeleportPlayerBackToShip", "SafeUpdate", "ShowAnnouncement" })
                 {
                     var m = bounds?.GetMethod(name, BindingFlags.DeclaredOnly | BindingFlags.Instance
@@ -87,8 +87,8 @@ namespace NoKillFloor
                     // Methods that don't exist are skipped. If nothing is patched, including when
                     // the type is missing, a warning is logged.
                     if (m == null) continue;
-                    HarmonyInstance.Patch(m, prefix: pre2);
-                    n2++;
+                    HarmonyInstance.Patch(m, prefix: pre);
+                    n++;
                 }
                 // Also the respawn-trigger variant of the same thing.
                 var rt = typeof(PlayerController).Assembly.GetType("Il2CppKeepsake.PlayerRespawnTrigger");
@@ -96,9 +96,9 @@ namespace NoKillFloor
                 // this trigger.
                 var handle = rt?.GetMethod("Handle_PlayerEntered", BindingFlags.DeclaredOnly | BindingFlags.Instance
                     | BindingFlags.Public | BindingFlags.NonPublic);
-                if (handle != null) { HarmonyInstance.Patch(handle, prefix: pre2); n2++; }
+                if (handle != null) { HarmonyInstance.Patch(handle, prefix: pre); n++; }
 
-                if (n2 > 0) LoggerInstance.Msg("Patched turn-back bounds (" + n2 + " methods)");
+                if (n > 0) LoggerInstance.Msg("Patched turn-back bounds (" + n + " methods)");
                 else LoggerInstance.Warning("PlayerTurnBackBoundsController not found");
             }
             catch (Exception e) { LoggerInstance.Error("turn-back patch failed: " + e); }
