@@ -250,7 +250,7 @@ namespace NoKillFloor
 
         // ---- Player health: blocks changes that lower it ----
 
-        private static bool HealthPrefix(HealthComponent_Base __instance, System.Reflection.MethodBase __originalMethod, object[] __args)
+        private static bool HealthPrefix(HealthComponent_Base __instance, MethodBase __originalMethod, object[] __args)
         {
             try
             {
@@ -287,7 +287,7 @@ namespace NoKillFloor
 
         // Runs before every trigger's event handling: logs it, and skips the listed
         // types entirely while the mod is active.
-        private static bool TriggerPrefix(object __instance, System.Reflection.MethodBase __originalMethod)
+        private static bool TriggerPrefix(object __instance, MethodBase __originalMethod)
         {
             // Any exception lets the original handler run.
             try
@@ -315,7 +315,7 @@ namespace NoKillFloor
         }
 
         // Blocks the player being teleported back to the start area for leaving the bounds.
-        private static bool TurnBackPrefix(System.Reflection.MethodBase __originalMethod)
+        private static bool TurnBackPrefix(MethodBase __originalMethod)
         {
             try
             {
